@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Valvidor.Domain.Service
+{
+    /// <summary>
+    /// Multi-entity service; every generic method requires a repository registered for T, or it
+    /// throws.
+    /// </summary>
+    public interface IDomainService : IDomainServiceBase
+    {
+        IQueryable<T> Fetch<T>() where T : class;
+
+        void Attach<T>(T entity, params string[] properties) where T : class;
+
+        /// <summary>
+        /// Each write returns the count from SaveChanges, which includes all pending changes in the
+        /// shared context, not just this call's.
+        /// </summary>
+        int Add<T>(T Entity) where T : class;
+        int AddMany<T>(IEnumerable<T> entities) where T : class;
+        int Remove<T>(object id) where T : class;
+        int Remove<T>(T entity) where T : class;
+        int RemoveMany<T>(IEnumerable<object> ids) where T : class;
+
+        int SaveChanges();
+
+        T GetByID<T>(object id) where T : class;
+        IEnumerable<T> GetAll<T>() where T : class;
+    }
+}
