@@ -8,7 +8,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 
 namespace Valvidor.Domain
 {
-    public abstract class DapperRepositoryGuid<T> : IDapperRepository<T> where T : IBaseRecord<Guid>
+    public abstract class DapperRepositoryGuid<T> : IDapperRepository<T>, IDapperRepositoryGuid<T> where T : IBaseRecord<Guid>
     {
         protected IDbTransaction Transaction { get; set; }
         protected IDbConnection Connection { get; set; }
@@ -35,7 +35,7 @@ namespace Valvidor.Domain
         /// Override to reshape the record into the parameter object sent to Dapper. By default the
         /// record itself supplies the parameters.
         /// </summary>
-        internal virtual object Mapping(T item)
+        protected internal virtual object Mapping(T item)
         {
             return item;
         }
