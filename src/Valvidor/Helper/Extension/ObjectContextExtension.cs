@@ -279,15 +279,12 @@ namespace Valvidor.Helper.Extension
             }
 
             ObjectStateEntry entry;
-            if (context.ObjectStateManager.TryGetObjectStateEntry(entity, out entry))
+            if (!context.ObjectStateManager.TryGetObjectStateEntry(entity, out entry) || entry.State == EntityState.Detached)
             {
-                if (entry.State == EntityState.Detached)
-                {
-                    var objectSet = context.CreateObjectSet<T>();
+                var objectSet = context.CreateObjectSet<T>();
 
-                    // Lets the context know that this entity should be in a unchanged state.
-                    objectSet.Attach(entity);
-                }
+                // Lets the context know that this entity should be in a unchanged state.
+                objectSet.Attach(entity);
             }
         }
         #endregion
