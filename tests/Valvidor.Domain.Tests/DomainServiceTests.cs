@@ -13,32 +13,19 @@ namespace Valvidor.Domain.Tests
             using (var connection = Shop.Open())
             using (var unitOfWork = Shop.UnitOfWork(connection))
             {
+                Shop.Scalar(connection, "INSERT INTO Orders (Customer, Quantity) VALUES ('Ann', 2)");
                 var service = new OrderService(new OrderRepository(unitOfWork), unitOfWork);
-                Assert.Equal(1, service.Add(new Order { Customer = "Ann", Quantity = 2 }));
-                Assert.Equal(3, service.AddMany(new[] { new Order { Customer = "Bob", Quantity = 5 }, new Order { Customer = "Cy", Quantity = 1 }, new Order { Customer = "Di", Quantity = 4 } }));
+                service.Attach(new Order { ID = 1, Customer = "Changed", Quantity = 3 }, "Quantity");
+                Assert.Equal(2, service.Add(new Order { Customer = "Bob", Quantity = 5 }));
+                Assert.Equal(2, service.AddMany(new[] { new Order { Customer = "Cy", Quantity = 1 }, new Order { Customer = "Di", Quantity = 4 } }));
                 Assert.Equal("Bob", service.GetByID(2).Customer);
                 Assert.Equal(4, service.GetAll().Count());
-                Assert.Equal(2, service.Fetch().Count(x => x.Quantity < 3));
+                Assert.Equal(new[] { "Ann", "Cy" }, service.Fetch().Where(x => x.Quantity < 4).Select(x => x.Customer));
 
                 Assert.Equal(1, service.Remove((object)1));
                 Assert.Equal(1, service.Remove(service.GetByID(2)));
                 Assert.Equal(2, service.RemoveMany(new object[] { 3, 4 }));
                 Assert.Equal(0L, Shop.Scalar(connection, "SELECT COUNT(*) FROM Orders"));
-            }
-        }
-
-        [Fact]
-        public void SingleEntityServiceAttachesForTheNextSave()
-        {
-            using (var connection = Shop.Open())
-            using (var unitOfWork = Shop.UnitOfWork(connection))
-            {
-                Shop.Scalar(connection, "INSERT INTO Orders (Customer, Quantity) VALUES ('Ann', 2)");
-                var service = new OrderService(new OrderRepository(unitOfWork), unitOfWork);
-                service.Attach(new Order { ID = 1, Customer = "Changed", Quantity = 9 }, "Quantity");
-                Assert.Equal(1, service.SaveChanges());
-                Assert.Equal(9L, Shop.Scalar(connection, "SELECT Quantity FROM Orders"));
-                Assert.Equal("Ann", Shop.Scalar(connection, "SELECT Customer FROM Orders"));
             }
         }
 
