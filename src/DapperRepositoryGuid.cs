@@ -4,7 +4,7 @@ using System.Linq;
 using Dapper;
 using System.Reflection;
 using System.Data;
-using System.ComponentModel.DataAnnotations.Schema;
+using Valvidor.Helper;
 
 namespace Valvidor.Domain
 {
@@ -26,9 +26,7 @@ namespace Valvidor.Domain
         {
             get
             {
-                Type t = typeof(T);
-                TableAttribute attribute = t.GetCustomAttributes(typeof(TableAttribute), true).FirstOrDefault() as TableAttribute;
-                return attribute.Name;
+                return AttributeHelper.GetTableAttribute<T>();
             }
         }
         /// <summary>
