@@ -8,7 +8,7 @@ namespace Valvidor.Domain
 {
     /// <summary>
     /// Builds the SQL Server statements of the Dapper repositories; every value is sent as an
-    /// @ parameter named after its property.
+    /// @ parameter named after its property, but a null filter value is matched with IS NULL.
     /// </summary>
     public static class DynamicQuery
     {
@@ -39,7 +39,7 @@ namespace Valvidor.Domain
         }
         public static string GetWhereQuery(object param)
         {
-            return String.Join(" AND ", param.ConvertToDictionary().Keys.Select(x => x + "=@" + x));
+            return String.Join(" AND ", param.ConvertToDictionary().Select(x => x.Value == null ? x.Key + " IS NULL" : x.Key + "=@" + x.Key));
         }
         private static string[] GetColumns(object item)
         {

@@ -387,10 +387,10 @@ namespace Valvidor.Helper.Extension
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
             if (evaluatedparameters != null)
             {
-                evaluatedparameters.ForEach(x => sqlParameters.Add(new SqlParameter(x.Key, x.Value)));
+                evaluatedparameters.ForEach(x => sqlParameters.Add(new SqlParameter(x.Key, x.Value ?? DBNull.Value)));
                 if (where != null)
                 {
-                    where.Append(" WHERE " + string.Join(" AND ", evaluatedparameters.Select(x => string.Format("{0} = @{0}", x.Key)).ToArray()));
+                    where.Append(" WHERE " + string.Join(" AND ", evaluatedparameters.Select(x => string.Format(x.Value == null ? "{0} IS NULL" : "{0} = @{0}", x.Key)).ToArray()));
                 }
             }
 
