@@ -45,7 +45,7 @@ namespace Valvidor.Domain
             // by a single value.
             var key = new EntityKey(
                 string.Concat(ObjectSet.Context.DefaultContainerName, ".", ObjectSet.EntitySet.Name),
-                ((System.Data.Entity.Core.Metadata.Edm.EntityTypeBase)ObjectSet.EntitySet.ElementType).KeyMembers[0].ToString(),
+                ObjectSet.EntitySet.ElementType.KeyMembers[0].ToString(),
                 value
                 );
 

@@ -29,7 +29,7 @@ namespace Valvidor.Helper.Extension
 
             var insertParameters = GenerateInsertSet(insertFilter, insertTable, dynamicParameters);
 
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
             return context.ExecuteStoreCommand(string.Format("INSERT INTO {0}({1}) VALUES({2})", objectName, insertFilter, insertTable), insertParameters);
         }
 
@@ -41,7 +41,7 @@ namespace Valvidor.Helper.Extension
 
             var insertParameters = GenerateInsertSet(insertFilter, insertTable, dynamicParameters);
 
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
             return await context.ExecuteStoreCommandAsync(string.Format("INSERT INTO {0}({1}) VALUES({2})", objectName, insertFilter, insertTable), insertParameters);
         }
 
@@ -54,7 +54,7 @@ namespace Valvidor.Helper.Extension
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
             var updateParameters = GenerateSet(updateFilter, dynamicValues);
 
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
             List<SqlParameter> unionParameters = new List<SqlParameter>();
             unionParameters.AddRange(sqlParameters);
             unionParameters.AddRange(updateParameters);
@@ -71,7 +71,7 @@ namespace Valvidor.Helper.Extension
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
             var updateParameters = GenerateSet(updateFilter, dynamicValues);
 
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
             List<SqlParameter> unionParameters = new List<SqlParameter>();
             unionParameters.AddRange(sqlParameters);
             unionParameters.AddRange(updateParameters);
@@ -86,7 +86,7 @@ namespace Valvidor.Helper.Extension
         {
             StringBuilder sqlFilter = new StringBuilder();
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
 
             return context.ExecuteStoreCommand(string.Format("DELETE FROM {0} {1}", objectName, sqlFilter), sqlParameters);
         }
@@ -96,7 +96,7 @@ namespace Valvidor.Helper.Extension
         {
             StringBuilder sqlFilter = new StringBuilder();
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
 
             return await context.ExecuteStoreCommandAsync(string.Format("DELETE FROM {0} {1}", objectName, sqlFilter), sqlParameters);
         }
@@ -104,7 +104,7 @@ namespace Valvidor.Helper.Extension
         public static int SqlDeleteMany<T>(this ObjectContext context,
             IEnumerable<string> ids)
         {
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
             SqlParameter[] sqlParameters = new SqlParameter[] {
                 new SqlParameter("ids", string.Format("({0})", string.Join("),(", ids.ToArray())))
             };
@@ -114,7 +114,7 @@ namespace Valvidor.Helper.Extension
         public static async Task<int> SqlDeleteManyAsync<T>(this ObjectContext context,
             IEnumerable<string> ids)
         {
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
             SqlParameter[] sqlParameters = new SqlParameter[] {
                 new SqlParameter("ids", string.Format("({0})", string.Join("),(", ids.ToArray())))
             };
@@ -131,7 +131,7 @@ namespace Valvidor.Helper.Extension
             StringBuilder sqlFilter = new StringBuilder();
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
 
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
 
             return context.ExecuteStoreQuery<T>(string.Format("SELECT * FROM {0} {1}", objectName, sqlFilter), sqlParameters).ToList<T>();
         }
@@ -141,7 +141,7 @@ namespace Valvidor.Helper.Extension
         {
             StringBuilder sqlFilter = new StringBuilder();
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
-            string objectName = string.Format("{0}", AttributeHelper.GetTableAttribute<T>());
+            string objectName = AttributeHelper.GetTableAttribute<T>();
 
             return await context.ExecuteStoreQueryAsync<T>(string.Format("SELECT * FROM {0} {1}", objectName, sqlFilter), sqlParameters);
         }
@@ -379,10 +379,10 @@ namespace Valvidor.Helper.Extension
 
         static SqlParameter[] GenerateFilter(StringBuilder where, object dynamicParameters)
         {
-            var evaluatedparameters = (IDictionary<string, object>)(dynamicParameters != null ?
+            var evaluatedparameters = dynamicParameters != null ?
                             (dynamicParameters is Dictionary<string, object> ?
                                 (IDictionary<string, object>)dynamicParameters :
-                                ((object)dynamicParameters).ConvertToDictionary()) : null);
+                                dynamicParameters.ConvertToDictionary()) : null;
 
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
             if (evaluatedparameters != null)
@@ -400,7 +400,7 @@ namespace Valvidor.Helper.Extension
         static SqlParameter[] GenerateSet(StringBuilder set, object dynamicValues)
         {
             var evaluatedparameters = dynamicValues != null ?
-                            ((object)dynamicValues).ConvertToDictionary() : null;
+                            dynamicValues.ConvertToDictionary() : null;
 
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
 
@@ -425,7 +425,7 @@ namespace Valvidor.Helper.Extension
         static SqlParameter[] GenerateInsertSet(StringBuilder col, StringBuilder set, object dynamicValues)
         {
             var evaluatedparameters = dynamicValues != null ?
-                            ((object)dynamicValues).ConvertToDictionary() : null;
+                            dynamicValues.ConvertToDictionary() : null;
 
             List<SqlParameter> sqlParameters = new List<SqlParameter>();
 
