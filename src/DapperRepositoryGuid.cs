@@ -51,11 +51,11 @@ namespace Valvidor.Domain
         {
             DynamicParameters parameters = new DynamicParameters();
             PropertyInfo[] properties = item.GetType().GetProperties();
-            foreach (PropertyInfo mapping in properties)
+            foreach (PropertyInfo property in properties)
             {
-                if (columns.Contains(mapping.Name))
+                if (columns.Contains(property.Name))
                 {
-                    parameters.Add(mapping.Name, mapping.GetValue(item));
+                    parameters.Add(property.Name, property.GetValue(item));
                 }
             }
             string sql = DynamicQuery.GetInsertQuery(this.TableName, parameters, columns);

@@ -1,7 +1,7 @@
 namespace Valvidor.Domain
 {
     /// <summary>
-    /// Interface for Dapper enity base
+    /// Interface for Dapper entity base
     /// </summary>
     public interface IBaseRecord<T>
     {

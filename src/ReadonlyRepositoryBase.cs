@@ -31,7 +31,7 @@ namespace Valvidor.Domain
 
         #endregion
 
-        #region IReadonlyRepositoryBase
+        #region IReadonlyRepository<T>
 
         public IQueryable<T> Fetch()
         {

@@ -41,16 +41,16 @@ namespace Valvidor.Domain
         public void Delete(T entity)
         {
             System.Data.Entity.Core.Objects.ObjectStateEntry objectStateEntry;
-            var detach = true;
+            var detached = true;
 
             // An entity already tracked in a non-detached state must not be attached again, since
             // Attach would throw for it.
             if (ObjectSet.Context.ObjectStateManager.TryGetObjectStateEntry(entity, out objectStateEntry))
             {
-                detach = objectStateEntry.State == EntityState.Detached;
+                detached = objectStateEntry.State == EntityState.Detached;
             }
 
-            if (detach)
+            if (detached)
             {
                 ObjectSet.Attach(entity);
             }

@@ -17,7 +17,7 @@ namespace Valvidor.Domain.Service
         /// Each write returns the count from SaveChanges, which includes all pending changes in the
         /// shared context, not just this call's.
         /// </summary>
-        int Add<T>(T Entity) where T : class;
+        int Add<T>(T entity) where T : class;
         int AddMany<T>(IEnumerable<T> entities) where T : class;
         int Remove<T>(object id) where T : class;
         int Remove<T>(T entity) where T : class;
@@ -39,7 +39,7 @@ namespace Valvidor.Domain.Service
 
         void Attach(T entity, params string[] properties);
 
-        int Add(T Entity);
+        int Add(T entity);
         int AddMany(IEnumerable<T> entities);
         /// <summary>
         /// Removing an id with no match saves nothing and returns zero.

@@ -24,25 +24,25 @@ namespace Valvidor.Helper.Extension
         public static int SqlInsert<T>(this ObjectContext context,
             object dynamicParameters)
         {
-            StringBuilder insertFilter = new StringBuilder();
-            StringBuilder insertTable = new StringBuilder();
+            StringBuilder insertColumns = new StringBuilder();
+            StringBuilder insertValues = new StringBuilder();
 
-            var insertParameters = GenerateInsertSet(insertFilter, insertTable, dynamicParameters);
+            var insertParameters = GenerateInsertSet(insertColumns, insertValues, dynamicParameters);
 
             string objectName = AttributeHelper.GetTableAttribute<T>();
-            return context.ExecuteStoreCommand(string.Format("INSERT INTO {0}({1}) VALUES({2})", objectName, insertFilter, insertTable), insertParameters);
+            return context.ExecuteStoreCommand(string.Format("INSERT INTO {0}({1}) VALUES({2})", objectName, insertColumns, insertValues), insertParameters);
         }
 
         public static async Task<int> SqlInsertAsync<T>(this ObjectContext context,
             object dynamicParameters)
         {
-            StringBuilder insertFilter = new StringBuilder();
-            StringBuilder insertTable = new StringBuilder();
+            StringBuilder insertColumns = new StringBuilder();
+            StringBuilder insertValues = new StringBuilder();
 
-            var insertParameters = GenerateInsertSet(insertFilter, insertTable, dynamicParameters);
+            var insertParameters = GenerateInsertSet(insertColumns, insertValues, dynamicParameters);
 
             string objectName = AttributeHelper.GetTableAttribute<T>();
-            return await context.ExecuteStoreCommandAsync(string.Format("INSERT INTO {0}({1}) VALUES({2})", objectName, insertFilter, insertTable), insertParameters);
+            return await context.ExecuteStoreCommandAsync(string.Format("INSERT INTO {0}({1}) VALUES({2})", objectName, insertColumns, insertValues), insertParameters);
         }
 
         public static int SqlUpdate<T>(this ObjectContext context,
@@ -50,16 +50,16 @@ namespace Valvidor.Helper.Extension
             object dynamicParameters = null)
         {
             StringBuilder sqlFilter = new StringBuilder();
-            StringBuilder updateFilter = new StringBuilder();
+            StringBuilder updateSet = new StringBuilder();
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
-            var updateParameters = GenerateSet(updateFilter, dynamicValues);
+            var updateParameters = GenerateSet(updateSet, dynamicValues);
 
             string objectName = AttributeHelper.GetTableAttribute<T>();
             List<SqlParameter> unionParameters = new List<SqlParameter>();
             unionParameters.AddRange(sqlParameters);
             unionParameters.AddRange(updateParameters);
 
-            return context.ExecuteStoreCommand(string.Format("UPDATE {0} {1} {2}", objectName, updateFilter, sqlFilter), unionParameters.ToArray());
+            return context.ExecuteStoreCommand(string.Format("UPDATE {0} {1} {2}", objectName, updateSet, sqlFilter), unionParameters.ToArray());
         }
 
         public static async Task<int> SqlUpdateAsync<T>(this ObjectContext context,
@@ -67,16 +67,16 @@ namespace Valvidor.Helper.Extension
             object dynamicParameters = null)
         {
             StringBuilder sqlFilter = new StringBuilder();
-            StringBuilder updateFilter = new StringBuilder();
+            StringBuilder updateSet = new StringBuilder();
             var sqlParameters = GenerateFilter(sqlFilter, dynamicParameters);
-            var updateParameters = GenerateSet(updateFilter, dynamicValues);
+            var updateParameters = GenerateSet(updateSet, dynamicValues);
 
             string objectName = AttributeHelper.GetTableAttribute<T>();
             List<SqlParameter> unionParameters = new List<SqlParameter>();
             unionParameters.AddRange(sqlParameters);
             unionParameters.AddRange(updateParameters);
 
-            return await context.ExecuteStoreCommandAsync(string.Format("UPDATE {0} {1} {2}", objectName, updateFilter, sqlFilter), unionParameters.ToArray());
+            return await context.ExecuteStoreCommandAsync(string.Format("UPDATE {0} {1} {2}", objectName, updateSet, sqlFilter), unionParameters.ToArray());
         }
 
 
@@ -289,7 +289,7 @@ namespace Valvidor.Helper.Extension
         }
         #endregion
 
-        #region IDDBCOMMAND
+        #region IDBCOMMAND
 
         public static void ExecuteCommand(this IDbCommand dbCommand,
             CommandType commandType,
@@ -422,7 +422,7 @@ namespace Valvidor.Helper.Extension
             return sqlParameters.ToArray();
         }
 
-        static SqlParameter[] GenerateInsertSet(StringBuilder col, StringBuilder set, object dynamicValues)
+        static SqlParameter[] GenerateInsertSet(StringBuilder columns, StringBuilder values, object dynamicValues)
         {
             var evaluatedparameters = dynamicValues != null ?
                             dynamicValues.ConvertToDictionary() : null;
@@ -436,8 +436,8 @@ namespace Valvidor.Helper.Extension
                     var param = new SqlParameter(x.Key, x.Value ?? DBNull.Value);
                     sqlParameters.Add(param);
                 });
-                col.Append(string.Join(",", evaluatedparameters.Select(x => x.Key).ToArray()));
-                set.Append(string.Join(",", evaluatedparameters.Select(x => string.Format("@{0}", x.Key)).ToArray()));
+                columns.Append(string.Join(",", evaluatedparameters.Select(x => x.Key).ToArray()));
+                values.Append(string.Join(",", evaluatedparameters.Select(x => string.Format("@{0}", x.Key)).ToArray()));
             }
 
             return sqlParameters.ToArray();
