@@ -61,8 +61,7 @@ namespace Valvidor.Domain
             string sql = DynamicQuery.GetInsertQuery(this.TableName, parameters, columns);
             // The ID comes from the first row the insert returns. With no row it becomes
             // Guid.Empty.
-            Guid id = this.Connection.Query<Guid>(sql, parameters, this.Transaction).FirstOrDefault();
-            item.ID = id;
+            item.ID = this.Connection.Query<Guid>(sql, parameters, this.Transaction).FirstOrDefault();
             return item;
         }
         public virtual int Update(T item)
@@ -106,10 +105,9 @@ namespace Valvidor.Domain
         }
         public virtual IEnumerable<T> Find(string query, object param)
         {
-            IEnumerable<T> items = null;
             // query is placed after WHERE as given. param supplies its @ placeholders.
             string sql = String.Format("SELECT * FROM {0} WHERE {1}", this.TableName, query);
-            items = this.Connection.Query<T>(sql, param, this.Transaction);
+            IEnumerable<T> items = this.Connection.Query<T>(sql, param, this.Transaction);
             return items;
         }
         /// <summary>
@@ -122,9 +120,8 @@ namespace Valvidor.Domain
         }
         public virtual IEnumerable<T> FindAll()
         {
-            IEnumerable<T> items = null;
             string sql = String.Format("SELECT * FROM {0}", this.TableName);
-            items = this.Connection.Query<T>(sql, null, this.Transaction);
+            IEnumerable<T> items = this.Connection.Query<T>(sql, null, this.Transaction);
             return items;
         }
     }
